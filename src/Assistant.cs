@@ -386,6 +386,12 @@ namespace PelvaZo.Tools
             }
         }
 
+        private void Activate(string licenseKey)
+        {
+            var activated = _solsalixServiceController.LicenseController.ActivateLicense(licenseKey);
+            SendAutomationCommand(activated ? NormalCommand.ShowActivationResult : NormalCommand.SilentActivationFailure);
+        }
+
         private (string, string) ProcessCommand(string[] args)
         {
             var command = args[0].TrimStart('-');
