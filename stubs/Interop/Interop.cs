@@ -140,14 +140,14 @@ namespace Draberia.Protection.Interop
 
     public class ScanParameters
     {
+        private readonly _ScanType _scanType;
         private readonly List<string> _paths = new List<string>();
 
         public ScanParameters(_ScanType scanType)
         {
-            ScanType = scanType;
+            _scanType = scanType;
         }
 
-        public _ScanType ScanType { get; }
         public bool ScanMemory { get; set; }
         public bool ScanFileSystem { get; set; }
         public bool ScanArchives { get; set; }
@@ -160,11 +160,11 @@ namespace Draberia.Protection.Interop
         public void AddCustomScanPath(string path) => _paths.Add(path);
 
         public override string ToString() =>
-            $"{ScanType} Memory={ScanMemory} FileSystem={ScanFileSystem} Archives={ScanArchives} Extra={ScanExtra} " +
+            $"{_scanType} Memory={ScanMemory} FileSystem={ScanFileSystem} Archives={ScanArchives} Extra={ScanExtra} " +
             $"Registry={ScanRegistry} Rootkit={ScanRootkit} Startup={ScanStartup} AutoClean={AutoClean} paths: {string.Join(", ", _paths)}";
     }
 
-    public class Scanner : IScanner
+    internal class Scanner : IScanner
     {
         private _ScanState _state = _ScanState.kStopped;
         private ScanParameters _parameters;
