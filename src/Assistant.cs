@@ -150,9 +150,9 @@ namespace PelvaZo.Tools
                     break;
 
                 case NormalCommand.ShowNotification:
-                    // ShowNotification assumes a second argument; "-ShowNotification" alone throws
-                    // IndexOutOfRangeException.
-                    SendAutomationCommand(normalCommand, args[1]);
+                    // The text is the URI's parameter, or the second argument of the plain form (whose
+                    // parameter is empty); without either, the notification is sent with no text.
+                    SendAutomationCommand(normalCommand, parameter == string.Empty && args.Length > 1 ? args[1] : parameter);
                     break;
 
                 //   /****** Configuration  ******/

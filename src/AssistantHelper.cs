@@ -28,7 +28,10 @@ namespace PelvaZo.Tools
         public virtual bool IsServiceRunning()
         {
             // Throws InvalidOperationException if the service is not installed.
-            return new ServiceController(DRABERIA_SERVICE_NAME).Status.Equals(ServiceControllerStatus.Running);
+            using (var serviceController = new ServiceController(DRABERIA_SERVICE_NAME))
+            {
+                return serviceController.Status.Equals(ServiceControllerStatus.Running);
+            }
         }
 
         /// <summary>

@@ -34,12 +34,13 @@ public class AssistantTests : IDisposable
 
     private void AssertHandedToDraberia(string line)
     {
+        line += Environment.NewLine;
         for (int second = 0; second < 20 && !(File.Exists(_log) && File.ReadAllText(_log).Contains(line)); second++)
         {
             Thread.Sleep(1000);
         }
 
-        Assert.Contains(line + Environment.NewLine, File.ReadAllText(_log));
+        Assert.Contains(line, File.ReadAllText(_log));
     }
 
     [Fact]
@@ -69,6 +70,10 @@ public class AssistantTests : IDisposable
     {
         Assert.Equal(ExitCode.Success, Run("-ShowNotification", "Scan done").Item1);
         AssertHandedToDraberia("--ShowNotification Scan done");
+        Assert.Equal(ExitCode.Success, Run("-uri", "draberia://ShowNotification/Update done").Item1);
+        AssertHandedToDraberia("--ShowNotification Update done");
+        Assert.Equal(ExitCode.Success, Run("-ShowNotification").Item1);
+        AssertHandedToDraberia("--ShowNotification");
     }
 
     [Fact]
