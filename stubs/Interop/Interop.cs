@@ -51,7 +51,7 @@ namespace PelvaZo.Services.Interfaces.Controllers
         IScanner CreateScanner();
     }
 
-    public class SolsalixService : IMBAMServiceControllerX, IScanController
+    internal class SolsalixService : IMBAMServiceControllerX, IScanController
     {
         private _SCLogLevel _logLevel;
         private IScanner _lastScanner;
@@ -85,7 +85,7 @@ namespace PelvaZo.Services.Interfaces.Controllers
     {
         private readonly string _layer;
 
-        public ProtectionController(string layer)
+        internal ProtectionController(string layer)
         {
             _layer = layer;
         }
