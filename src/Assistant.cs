@@ -216,11 +216,11 @@ namespace PelvaZo.Tools
 
                     // A started or paused scan always blocks; a transitional state blocks only
                     // once the scanner has a current item and is not auto-cleaning.
-                    bool cond1 = (lastScannerState == _ScanState.kStarted || lastScannerState == _ScanState.kPaused);
-                    bool cond2 = (lastScannerState == _ScanState.kStarting || lastScannerState == _ScanState.kStopping || lastScannerState == _ScanState.kInitialising) &&
+                    bool isStartedOrPaused = lastScannerState == _ScanState.kStarted || lastScannerState == _ScanState.kPaused;
+                    bool isBusyInTransition = (lastScannerState == _ScanState.kStarting || lastScannerState == _ScanState.kStopping || lastScannerState == _ScanState.kInitialising) &&
                      (curId > 0) && !lastScanner.GetActiveScanParams().AutoClean;
 
-                    if (cond1 || cond2)
+                    if (isStartedOrPaused || isBusyInTransition)
                     {
                         if (args.Length < 3 || args[2] != "UnitTest")
                         {
@@ -408,8 +408,8 @@ namespace PelvaZo.Tools
                 return (command, string.Empty);
             }
 
-            var uris = uri.Replace(URI_PREFIX, string.Empty).Split('/').Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).ToList();
-            return (uris.FirstOrDefault(), uris.Skip(1).FirstOrDefault());
+            var uriParts = uri.Replace(URI_PREFIX, string.Empty).Split('/').Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).ToList();
+            return (uriParts.FirstOrDefault(), uriParts.Skip(1).FirstOrDefault());
         }
     }
 }
