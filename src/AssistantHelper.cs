@@ -16,7 +16,7 @@ namespace PelvaZo.Tools
 
         public static void Log(string message)
         {
-            Console.WriteLine($"{message}");
+            Console.WriteLine(message);
         }
 
         public static void ExitWithError(string message, ExitCode exitCode)
@@ -104,9 +104,7 @@ namespace PelvaZo.Tools
 
         private static bool IsProcessRunning(string processName)
         {
-            var processesFound = Process.GetProcessesByName(processName);
-
-            return processesFound.Length != 0;
+            return Process.GetProcessesByName(processName).Length != 0;
         }
     }
 }
